@@ -1,0 +1,16 @@
+using ClosedXML.Excel;
+using System;
+using System.Text.Json;
+using System.Threading;
+using System.Windows;
+using static Power_Quality_Analyser.Data;
+using static Power_Quality_Analyser.ViewModels.WorkbenchViewModel;
+
+namespace Power_Quality_Analyser
+{
+    /// <summary>
+    /// Fills one Excel worksheet; the token allows stopping partway and progress reports a message
+    /// with a flag.
+    /// </summary>
+    public delegate void WorksheetProcessor(IXLWorksheet worksheet, CancellationToken cancellationToken, IProgress<(string, bool)> progress);
+}
