@@ -3,8 +3,6 @@ using System;
 using System.Text.Json;
 using System.Threading;
 using System.Windows;
-using static Power_Quality_Analyser.Data;
-using static Power_Quality_Analyser.ViewModels.WorkbenchViewModel;
 
 namespace Power_Quality_Analyser
 {

@@ -1,7 +1,6 @@
 using Power_Quality_Analyser.Models;
 using Power_Quality_Analyser.Services;
 using Power_Quality_Analyser.Views;
-using Power_Quality_Analyser.Views.MainViews;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Windows;
@@ -246,13 +245,13 @@ namespace Power_Quality_Analyser.ViewModels
                 if (maxPackageByte == 8192)
                 {
                     
-                    // With the 8192 buffer a full frame is 7680 bytes long. A shorter frame is
+                    // With the 8192 buffer a full frame is 7680 + 8 bytes long. A shorter frame is
                     // accepted only as the last packet, with length equal to the remaining bytes
                     // plus 8. For example, 500 alarms give 16000 % 7680 = 640, so the last frame
                     // must be 648 bytes. When lastLen is 0, every frame must be full.
                     long lastLen = mainViewModel.AlarmCount * 32 % 7680;
                     Console.WriteLine("lastLen:" + lastLen.ToString());
-                    if (data.Length != 7680)
+                    if (data.Length != 7680 + 8)
                     {
                         if(lastLen == 0 || !flag || (flag&& data.Length != lastLen + 8))
                         {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Input;
+using Power_Quality_Analyser.Services;
 using Power_Quality_Analyser.Views;
 
 namespace Power_Quality_Analyser.ViewModels

@@ -821,6 +821,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 LineColors = data.LineColors;
                 setByte = data.byteData;
+                UpdateDeviceInfo(setByte);
                 PrecisionCalculator.UpdataPrecision(setByte);
                 TreeItem tree = new TreeItem();
                 switch (data.type) 

@@ -1,5 +1,4 @@
 using System.Windows;
-using static Power_Quality_Analyser.Data;
 
 namespace Power_Quality_Analyser.ViewModels
 {
