@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Media;
+using OxyPlot;
 
 namespace Power_Quality_Analyser
 {
@@ -49,6 +50,27 @@ namespace Power_Quality_Analyser
             "A最小值 RMS", "A平均值 RMS", "A最大值 RMS", "触发电流峰值",
             "V1波形", "V2波形", "V3波形", "VN波形", "A1波形", "A2波形", "A3波形", "AN波形"
         };
+
+        /// <summary>
+        /// The phases L1 L2 L3 N that a wiring (setting byte 19) has: 0 3P5W all four; 1 3P4W and
+        /// 2 3P3W L1 L2 L3; 3 1P L1 N.
+        /// </summary>
+        public static bool[] WiringPhases(int lintype)
+        {
+            return lintype == 0 ? new[] { true, true, true, true } :
+                   lintype == 3 ? new[] { true, false, false, true } :
+                                  new[] { true, true, true, false };
+        }
+
+        /// <summary>
+        /// The colour of channel key (V1..AN) in lineColors, or colors[index] when lineColors
+        /// lacks the key, as an OxyPlot colour.
+        /// </summary>
+        public static OxyColor GetLineColor(Dictionary<string, Color> lineColors, string key, int index)
+        {
+            Color color = lineColors.ContainsKey(key) ? lineColors[key] : colors[index];
+            return OxyColor.FromArgb(color.A, color.R, color.G, color.B);
+        }
 
         /// <summary>
         /// byteCount bytes from offset as little-endian float32 values.

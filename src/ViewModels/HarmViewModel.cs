@@ -5,6 +5,7 @@ using OxyPlot.Series;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -74,10 +75,8 @@ namespace Power_Quality_Analyser.ViewModels
             _serialPortService = serialPortService;
             mainViewModel = mainVM;
             lineColors = mainViewModel.LineColors;
-            // 0 3P5W: L1 L2 L3 N; 1 3P4W, 2 3P3W: L1 L2 L3; 3 1P: L1 N
-            OptionType = mainViewModel.lintype == 0 ? new ObservableCollection<string> { "L1", "L2", "L3", "N" } :
-                         mainViewModel.lintype == 3 ? new ObservableCollection<string> { "L1", "N" } :
-                                                      new ObservableCollection<string> { "L1", "L2", "L3" };
+            bool[] phaseShown = Utils.WiringPhases(mainViewModel.lintype);
+            OptionType = new ObservableCollection<string>(phaseNames.Where((name, i) => phaseShown[i]));
             HarmTableData = new ObservableCollection<WaveData>();
             for (int b = 0; b < blockTypes.Length; b++)
             {
@@ -157,7 +156,7 @@ namespace Power_Quality_Analyser.ViewModels
         {
             barSeries.Items.Clear();
             string key = (currentType == 2 ? "A" : "V") + (currentChannel == 3 ? "N" : (currentChannel + 1).ToString());
-            barSeries.FillColor = WaveformViewModel.GetLineColor(lineColors, key, (currentType == 2 ? 4 : 0) + currentChannel);
+            barSeries.FillColor = Utils.GetLineColor(lineColors, key, (currentType == 2 ? 4 : 0) + currentChannel);
             if (lastFloats != null)
             {
                 for (int k = 1; k < orders; k++)

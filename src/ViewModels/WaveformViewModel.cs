@@ -40,10 +40,7 @@ namespace Power_Quality_Analyser.ViewModels
             _serialPortService = serialPortService;
             mainViewModel = mainVM;
             lineColors = mainViewModel.LineColors;
-            // 0 3P5W: L1 L2 L3 N; 1 3P4W, 2 3P3W: L1 L2 L3; 3 1P: L1 N
-            phaseShown = mainViewModel.lintype == 0 ? new[] { true, true, true, true } :
-                         mainViewModel.lintype == 3 ? new[] { true, false, false, true } :
-                                                      new[] { true, true, true, false };
+            phaseShown = Utils.WiringPhases(mainViewModel.lintype);
             VoltagePlotModel = CreatePlotModel("电压(V)");
             CurrentPlotModel = CreatePlotModel("电流(A)");
             WaveTableData = new ObservableCollection<WaveData>
@@ -98,7 +95,7 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     continue;
                 }
-                var series = new LineSeries { Title = channelNames[c], Color = GetLineColor(lineColors, channelNames[c], c) };
+                var series = new LineSeries { Title = channelNames[c], Color = Utils.GetLineColor(lineColors, channelNames[c], c) };
                 double sum = 0;
                 float peak = 0;
                 for (int i = 0; i < dots; i++)
@@ -131,16 +128,6 @@ namespace Power_Quality_Analyser.ViewModels
             }
             VoltagePlotModel.InvalidatePlot(true);
             CurrentPlotModel.InvalidatePlot(true);
-        }
-
-        /// <summary>
-        /// The colour of channel key (V1..AN) in colors, or Utils.colors[index] when colors lacks
-        /// the key. The harmonic page uses it too.
-        /// </summary>
-        internal static OxyColor GetLineColor(Dictionary<string, Color> colors, string key, int index)
-        {
-            Color color = colors.ContainsKey(key) ? colors[key] : Utils.colors[index];
-            return OxyColor.FromArgb(color.A, color.R, color.G, color.B);
         }
 
         public void Dispose()

@@ -5,7 +5,6 @@ using OxyPlot.Series;
 using Power_Quality_Analyser.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
-using Color = System.Windows.Media.Color;
 
 namespace Power_Quality_Analyser.Views
 {
@@ -49,8 +48,7 @@ namespace Power_Quality_Analyser.Views
                 {
                     continue;
                 }
-                Color c = ViewModel.mainViewModel.LineColors.TryGetValue(keys[k], out Color lc) ? lc : Utils.colors[colorIndex + k];
-                LineSeries series = new LineSeries { Title = keys[k], Color = OxyColor.FromArgb(c.A, c.R, c.G, c.B) };
+                LineSeries series = new LineSeries { Title = keys[k], Color = Utils.GetLineColor(ViewModel.mainViewModel.LineColors, keys[k], colorIndex + k) };
                 for (int i = 0; i < values.Length; i++)
                 {
                     series.Points.Add(new DataPoint(i * step, values[i]));

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace Power_Quality_Analyser.Views
 {
@@ -81,11 +80,10 @@ namespace Power_Quality_Analyser.Views
             model.Axes.Add(new LinearAxis { Position = AxisPosition.Left });
             foreach (int p in phases)
             {
-                Color color = ViewModel.TrendVM.mainViewModel.LineColors.ContainsKey(colorKeys[p]) ? ViewModel.TrendVM.mainViewModel.LineColors[colorKeys[p]] : Utils.colors[model.Series.Count];
                 LineSeries series = new LineSeries
                 {
                     Title = count == 1 ? param : names[p],
-                    Color = OxyColor.FromArgb(color.A, color.R, color.G, color.B)
+                    Color = Utils.GetLineColor(ViewModel.TrendVM.mainViewModel.LineColors, colorKeys[p], model.Series.Count)
                 };
                 for (int i = 0; i < record.AllDots; i++)
                 {
