@@ -40,6 +40,7 @@ namespace InstrumentStandIn
             public int Dots;
             public string[] Params;
             public byte Kind, First, Last, Odd;   // 谐波组：种类（1 Uh, 2 Vh, 3 Ah, 4 VAh），起止次数，只取奇次
+            public byte[] Data;   // 记录的数据，第一次请求时算出
         }
 
         private class Alarm
@@ -60,6 +61,8 @@ namespace InstrumentStandIn
         private readonly List<Alarm> alarms;
         private readonly DateTime tranTime, inrushTime;
         private readonly DateTime[] photoTimes;
+        // 启动电流记录的21组数据，第一次请求时算出
+        private float[][] inrush;
 
         public Instrument(int packetSize)
         {
@@ -182,7 +185,7 @@ namespace InstrumentStandIn
                 case 0x23:
                     r.AddRange(q.Skip(3).Take(5));
                     int p = q[6] << 8 | q[7];
-                    byte[] packet = q[3] == 3 ? (q[4] < trends.Length ? Packet(TrendData(trends[q[4]]), q[5] << 16 | p) : null)
+                    byte[] packet = q[3] == 3 ? (q[4] < trends.Length ? Packet(trends[q[4]].Data ??= TrendData(trends[q[4]]), q[5] << 16 | p) : null)
                         : q[3] == 4 ? AlarmPacket(p)
                         : q[3] == 5 ? Packet(TransientData(), p)
                         : q[3] == 6 ? InrushPacket(p)
@@ -537,7 +540,7 @@ namespace InstrumentStandIn
 
         private byte[] InrushEntry()
         {
-            float[][] s = InrushSeries();
+            float[][] s = inrush ??= InrushSeries();
             byte[] e = new byte[108];
             e[0] = 0x22;
             e[1] = 0x06;
@@ -562,7 +565,7 @@ namespace InstrumentStandIn
         /// </summary>
         private byte[] InrushPacket(int p)
         {
-            float[][] s = InrushSeries();
+            float[][] s = inrush ??= InrushSeries();
             int n0 = (s[0].Length * 4 + 8191) / 8192;
             int ns = (inrushCycles * 8 + 8191) / 8192;
             int cycles = (packetSize + 2047) / 2048;
