@@ -368,15 +368,15 @@ namespace Power_Quality_Analyser.ViewModels
                     }
                     else if (sec < 3600)
                     {
-                        duration = $"{(int)(sec / 60)}" + "min" + $"{sec % 60}" + "s";
+                        duration = $"{(int)(sec / 60)}" + "min" + $"{sec % 60:0.##}" + "s";
                     }
                     else if (sec < 24 * 3600)
                     {
-                        duration = $"{(int)(sec / 3600)}" + "h" + $"{(sec % 3600) / 60}" + "min";
+                        duration = $"{(int)(sec / 3600)}" + "h" + $"{(sec % 3600) / 60:0.##}" + "min";
                     }
                     else if (sec < 490 * 24 * 3600)
                     {
-                        duration = $"{(int)(sec / 86400)}" + "d" + $"{(sec % 86400) / 3600}" + "h";
+                        duration = $"{(int)(sec / 86400)}" + "d" + $"{(sec % 86400) / 3600:0.##}" + "h";
                     }
                     else
                     {

@@ -260,13 +260,15 @@ namespace Power_Quality_Analyser.ViewModels
             // This requests package 0 of record 0. Each later package is requested from
             // OnTranDataReceived.
             byte[] bytesToSend = new byte[] { 0xA5, 0x07, 0x23, 0x06, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            // The buffers of an earlier, broken transfer are emptied before the request, so that
+            // the first reply already lands in them.
+            recodeData = new Dictionary<string, List<float>>();
+            receivebytes.Clear();
             mainViewModel.otherViewChangeSend(bytesToSend, 600, 10);
             Application.Current.Dispatcher.Invoke(() => {
-                // The dialog and the fresh dictionary are created on the UI thread before
-                // ShowDialog blocks. Replies arriving before this point would find recodeData or
-                // loadingDialog still in their previous state.
+                // The dialog is created on the UI thread before ShowDialog blocks; a reply's
+                // progress waits for this thread, so it finds the new dialog.
                 loadingDialog = new LoadingDialog("正在传输数据", packageNum, "请等待数据传送，传送已完成");
-                recodeData = new Dictionary<string, List<float>>();
                 // A false result from the dialog stops further frames from being processed and
                 // sends the stop command to the meter.
                 isDataLoading = (bool)loadingDialog.ShowDialog();

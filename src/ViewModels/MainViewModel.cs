@@ -832,6 +832,7 @@ namespace Power_Quality_Analyser.ViewModels
                         vm.Xiebo0Num = data.param0;
                         vm.Xiebo1Num = data.param1;
                         vm.currentRecord = data.GetCurrentRecord<TrendRecord>();
+                        vm.Dispose();
                         tree = new TreeItem { Name = "", Visible = Visibility.Collapsed, Content = new TrendTypeView(vm) };
                         navigationViewModel.NavigateTo(tree);
                         break;
@@ -839,6 +840,7 @@ namespace Power_Quality_Analyser.ViewModels
                         TransientViewModel vm2 =new TransientViewModel(_serialPortService, this);
                         vm2.recodeData = data.recodeData;
                         vm2.currentRecord = data.GetCurrentRecord<TranRecord>();
+                        vm2.Dispose();
                         tree = new TreeItem { Name = "", Visible = Visibility.Collapsed, Content = new TranRecordView(vm2) };
                         navigationViewModel.NavigateTo(tree);
                         break;

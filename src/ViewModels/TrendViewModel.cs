@@ -76,12 +76,12 @@ namespace Power_Quality_Analyser.ViewModels
                 if (recordNo < this.mainViewModel.TrendObjects.Count)
                 {
                     byte[] request = new byte[] { 0xA5, 0x07, 0x23, 0x03, (byte)recordNo, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                    recodeData = new Dictionary<string, float[]>();
+                    floatDatas.Clear();
                     mainViewModel.otherViewChangeSend(request, 600, 10);
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         loadingDialog = new LoadingDialog("正在传输数据", allNum, $"正在读取第{recordNo + 1}条记录，已完成 ");
-                        recodeData = new Dictionary<string, float[]>();
-                        floatDatas.Clear();
                         // The dialog stays open across the whole chained export. If the user
                         // cancels, export mode is cleared and device polling is stopped.
                         isDataLoading = (bool)loadingDialog.ShowDialog();
@@ -198,6 +198,8 @@ namespace Power_Quality_Analyser.ViewModels
                     this.recodeData.Add(keys[i], this.floatDatas.GetRange(this.floatDatas.Count - allCount, count).ToArray());
                     allCount -= count;
                 }
+                Xiebo0Num = new List<int>();
+                Xiebo1Num = new List<int>();
                 if (currentRecord.Xiebo0.GroupNum > 0)
                 {
                     if (currentRecord.Xiebo0.IsSingle)
@@ -354,6 +356,8 @@ namespace Power_Quality_Analyser.ViewModels
             }
 
             byte[] request = new byte[] { 0xA5, 0x07, 0x23, 0x03, (byte)row, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            recodeData = new Dictionary<string, float[]>();
+            floatDatas.Clear();
             mainViewModel.otherViewChangeSend(request, 600, 10);
 
             Application.Current.Dispatcher.Invoke(() =>
@@ -362,8 +366,6 @@ namespace Power_Quality_Analyser.ViewModels
                 // completion or by the user. A false result means the user cancelled, so polling
                 // is stopped.
                 loadingDialog = new LoadingDialog("正在传输数据", allNum, "请等待数据传送，传送已完成");
-                recodeData = new Dictionary<string, float[]>();
-                floatDatas.Clear();
                 isDataLoading = (bool)loadingDialog.ShowDialog();
                 if (!isDataLoading)
                 {
