@@ -211,14 +211,7 @@ namespace Power_Quality_Analyser.ViewModels
                     // Everything has arrived, so the record is cached under its record number.
                     // getRecordData reads back only "0.pqaf", so only record 0 is served from the
                     // cache.
-                    DataService.SaveDataToPqaf(new LoadData()
-                    {
-                        type = "inrush",
-                        recodeDataInrush = recodeData,
-                        currentRecord = mainViewModel.InrushObjects,
-                        LineColors = mainViewModel.LineColors,
-                        byteData = mainViewModel.setByte
-                    }, "inrush", $"{Convert.ToInt32(data[2] << 8 | data[3])}.pqaf");
+                    DataService.SaveDataToPqaf(GetLoadData(), "inrush", $"{Convert.ToInt32(data[2] << 8 | data[3])}.pqaf");
 
                     // 使用UI线程调度来更新UI
                     Application.Current.Dispatcher.Invoke(() =>
@@ -279,6 +272,32 @@ namespace Power_Quality_Analyser.ViewModels
             });
         }
         public ICommand getRecordCommand { get; }
+
+        /// <summary>
+        /// The record as cached and as saved: type inrush with the series, the record, the line
+        /// colours and the setting bytes.
+        /// </summary>
+        private LoadData GetLoadData()
+        {
+            return new LoadData()
+            {
+                type = "inrush",
+                recodeDataInrush = recodeData,
+                currentRecord = mainViewModel.InrushObjects,
+                LineColors = mainViewModel.LineColors,
+                byteData = mainViewModel.setByte
+            };
+        }
+
+        /// <summary>
+        /// File name = "INRUSH_" + start time with '/', ':' and whitespace removed, e.g.
+        /// "INRUSH_261214103015".
+        /// </summary>
+        public void SaveData()
+        {
+            string fileName = "INRUSH_" + Regex.Replace(mainViewModel.InrushObjects.BeginTime, "[/:\\s]", "");
+            DataService.SaveDataToLocalPqaf(GetLoadData(), "inrush", fileName + ".pqaf", true);
+        }
 
         public Visibility IsShowRecord { get; set; }
         public Visibility IsShowNull { get; set; }

@@ -55,6 +55,11 @@ namespace Power_Quality_Analyser.Views
             RecordPlot.Model = model;
         }
 
+        private void SaveButton_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel.SaveData();
+        }
+
         private void BackButton_Click(object sender, RoutedEventArgs e)
         {
             ViewModel.mainViewModel.navigationViewModel.NavigateBack();
