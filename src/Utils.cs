@@ -52,14 +52,12 @@ namespace Power_Quality_Analyser
         };
 
         /// <summary>
-        /// The phases L1 L2 L3 N that a wiring (setting byte 19) has: 0 3P5W all four; 1 3P4W and
-        /// 2 3P3W L1 L2 L3; 3 1P L1 N.
+        /// The phases L1 L2 L3 N shown for a wiring (setting byte 19), by the rule of the trend
+        /// export: L2 while the wiring is ≤ 2, L3 while ≤ 1, N only for 0 (3P5W).
         /// </summary>
         public static bool[] WiringPhases(int lintype)
         {
-            return lintype == 0 ? new[] { true, true, true, true } :
-                   lintype == 3 ? new[] { true, false, false, true } :
-                                  new[] { true, true, true, false };
+            return new[] { true, lintype <= 2, lintype <= 1, lintype == 0 };
         }
 
         /// <summary>

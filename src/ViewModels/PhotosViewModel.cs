@@ -1,5 +1,4 @@
 using Power_Quality_Analyser.Models;
-using Power_Quality_Analyser.Views;
 using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
 using System.Windows.Media;

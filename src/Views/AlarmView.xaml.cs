@@ -1,6 +1,5 @@
 using Power_Quality_Analyser.ViewModels;
 using System;
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -49,9 +48,8 @@ namespace Power_Quality_Analyser.Views
                 {
                     ViewModel.recodeData = importData.alarmData;
                 }
-                ViewModel.PropertyChanged += ViewModel_PropertyChanged;
                 this.DataContext = this.ViewModel;
-                // 缓存中的日志在构造时已就绪（IsCount为真），导入的文件也直接显示
+                // 日志在构造时已下载或从缓存读出（IsCount为真），导入的文件也直接显示
                 if (ViewModel.IsCount || importData != null)
                 {
                     ShowFirstPage();
@@ -65,15 +63,6 @@ namespace Power_Quality_Analyser.Views
             ViewModel?.Dispose();
             this.ViewModel = null;
             this.DataContext = null;
-        }
-
-        // 传输窗口关闭后显示第一页
-        private void ViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == "IsCount" && ViewModel != null && ViewModel.IsCount)
-            {
-                ShowFirstPage();
-            }
         }
 
         /// <summary>

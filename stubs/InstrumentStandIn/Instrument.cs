@@ -28,8 +28,8 @@ namespace InstrumentStandIn
         private const double lag = 25 * Math.PI / 180;
         // Utils.colors 15种颜色的RGB，画截图用
         private static readonly int[] rgb = { 0xFF0000, 0xFFD700, 0x0000FF, 0x000000, 0x008000, 0xFFA500, 0x800080, 0xA52A2A, 0x00BFFF, 0xFF00FF, 0x808080, 0x008B8B, 0x808000, 0x000080, 0x800000 };
-        // 告警设置：参数（AlarmViewModel 的参数表序号），谐波次数，阈值，方向（1 低于）
-        private static readonly (byte param, byte order, float threshold, byte below)[] alarmSettings = { (21, 0, 11f, 0), (23, 0, 228f, 1), (10, 0, 29f, 0), (1, 3, 2.5f, 0), (9, 0, 2400f, 0) };
+        // 告警设置：参数（AlarmViewModel 的参数表序号），谐波次数，阈值（谐波为基波的%），方向（1 低于）
+        private static readonly (byte param, byte order, float threshold, byte below)[] alarmSettings = { (21, 0, 11f, 0), (23, 0, 228f, 1), (10, 0, 29f, 0), (1, 3, 25f, 0), (9, 0, 2400f, 0) };
         private const int inrushCycles = 1200;
 
         private class Trend
@@ -154,12 +154,12 @@ namespace InstrumentStandIn
                     }
                     else if (q[3] == 0x01)
                     {
-                        // U V A VA，各4通道×51个值：0 为THD%，1-50 为各次谐波
+                        // U V A VA，各4通道×51个值：0 为THD%，1-50 为各次谐波含有率%
                         for (int k = 0; k < 4; k++)
                         {
                             for (int c = 0; c < 4; c++)
                             {
-                                r.AddRange(Bytes(new[] { Thd(x, k, c) }.Concat(Enumerable.Range(1, 50).Select(h => Harm(x, k, c, h))).ToArray()));
+                                r.AddRange(Bytes(new[] { Thd(x, k, c) }.Concat(Enumerable.Range(1, 50).Select(h => HarmPercent(x, k, c, h))).ToArray()));
                             }
                         }
                     }
@@ -255,6 +255,15 @@ namespace InstrumentStandIn
                 default:
                     return c < 3 ? x[c, h].Magnitude * x[4 + c, h].Magnitude : Enumerable.Range(0, 3).Sum(p => Harm(x, 3, p, h));
             }
+        }
+
+        /// <summary>
+        /// Order h as % of the fundamental (order 1 = 100; 0 where the fundamental is 0).
+        /// </summary>
+        private static double HarmPercent(Complex[,] x, int k, int c, int h)
+        {
+            double h1 = Harm(x, k, c, 1);
+            return h1 == 0 ? 0 : Harm(x, k, c, h) / h1 * 100;
         }
 
         private static double Rms(Complex[,] x, int k, int c)
@@ -378,7 +387,7 @@ namespace InstrumentStandIn
 
         /// <summary>
         /// AllGroup × AllDots floats: each series of each parameter in paramsName order, then each
-        /// harmonic order (L1 L2 L3).
+        /// harmonic order (L1 L2 L3) in % of the fundamental.
         /// </summary>
         private byte[] TrendData(Trend t)
         {
@@ -396,7 +405,7 @@ namespace InstrumentStandIn
                 {
                     if (t.Odd == 0 || h % 2 == 1)
                     {
-                        v.AddRange(Enumerable.Range(0, 3).Select(c => Harm(x, t.Kind - 1, c, h)));
+                        v.AddRange(Enumerable.Range(0, 3).Select(c => HarmPercent(x, t.Kind - 1, c, h)));
                     }
                 }
                 samples.Add(v.ToArray());
@@ -455,7 +464,7 @@ namespace InstrumentStandIn
                 case 10:
                     return Thd(x, 2, c);
                 case 1:
-                    return Harm(x, 2, c, alarmSettings[k].order);
+                    return HarmPercent(x, 2, c, alarmSettings[k].order);
                 default:
                     return Power(x)[0, c];
             }

@@ -1,13 +1,14 @@
 // Stand-in for the PlotView control of OxyPlot.Wpf, which is not served here. It is not the
 // real control: it draws the bound PlotModel through OxyPlot.SkiaSharp into a PNG and shows that
 // as an image, redrawn when the model is invalidated or the control is resized. No tracker, zoom
-// or pan.
+// or pan. Skia draws text in one font with no fallback, so the charts use a font that has Chinese.
 using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using OxyPlot.SkiaSharp;
+using SkiaSharp;
 
 namespace OxyPlot.Wpf
 {
@@ -15,6 +16,9 @@ namespace OxyPlot.Wpf
     {
         public static readonly DependencyProperty ModelProperty = DependencyProperty.Register(
             nameof(Model), typeof(PlotModel), typeof(PlotView), new PropertyMetadata(null, OnModelChanged));
+
+        // 有中文字形的字体，没有时为null（用模型的默认字体）
+        private static readonly string ChineseFont = SKFontManager.Default.MatchCharacter(null, new[] { "zh-CN" }, '电')?.FamilyName;
 
         private readonly Image _image = new Image { Stretch = System.Windows.Media.Stretch.Fill };
 
@@ -60,6 +64,10 @@ namespace OxyPlot.Wpf
             {
                 _image.Source = null;
                 return;
+            }
+            if (ChineseFont != null)
+            {
+                model.DefaultFont = ChineseFont;
             }
             using (MemoryStream stream = new MemoryStream())
             {
