@@ -1,6 +1,6 @@
 // Stand-in for the power-quality analyser: its state (a running clock, a 50 Hz three-phase supply
-// and load, energy counters, settings, stored records) and the reply body of each request of
-// shared/protocol.md, computed from that state.
+// and load, energy counters, settings, stored records) and the reply body of each of the program's
+// serial requests, as the README describes them, computed from that state.
 using System;
 using System.Collections.Generic;
 using System.Linq;
