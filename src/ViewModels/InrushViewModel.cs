@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -627,7 +628,7 @@ namespace Power_Quality_Analyser.ViewModels
 
                 // StartTime has no seconds, so ":00" is appended before it is parsed in the
                 // yy/MM/dd layout. Each row is then offset by Duration*t seconds.
-                DateTime startTime = DateTime.ParseExact(TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", null);
+                DateTime startTime = DateTime.ParseExact(TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                 var updateTime = DateTime.Now;
                 for (int t = 0; t < TrendVM.currentRecord.AllDots; t++)
                 {
@@ -641,7 +642,7 @@ namespace Power_Quality_Analyser.ViewModels
                         updateTime = DateTime.Now;
                     }
                     List<string> bodyParams = new List<string>();
-                    bodyParams.Add("\"" + startTime.AddSeconds(TrendVM.currentRecord.Duration * t).ToString("yy/MM/dd HH:mm:ss") + "\"");
+                    bodyParams.Add("\"" + startTime.AddSeconds(TrendVM.currentRecord.Duration * t).ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture) + "\"");
                     bodyParams.Add("");
 
                     for (int p = 0; p < TrendVM.currentRecord.ParamList.Count; p++)

@@ -131,6 +131,7 @@ namespace Power_Quality_Analyser.ViewModels
 
         private void InitializeTimer()
         {
+            _timer1?.Stop();
             _timer1 = new DispatcherTimer(DispatcherPriority.Render)
             {
                 Interval = TimeSpan.FromSeconds(1)
@@ -447,6 +448,10 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     IsConnected = true;
                     SendTestData();
+                }
+                else
+                {
+                    StatusMessage = "连接状态：串口打开失败";
                 }
             }
             catch (Exception ex)

@@ -78,10 +78,12 @@ namespace Power_Quality_Analyser.ViewModels
                     byte[] request = new byte[] { 0xA5, 0x07, 0x23, 0x03, (byte)recordNo, 0x00, 0x00, 0x00, 0x00, 0x00 };
                     recodeData = new Dictionary<string, float[]>();
                     floatDatas.Clear();
-                    mainViewModel.otherViewChangeSend(request, 600, 10);
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         loadingDialog = new LoadingDialog("正在传输数据", allNum, $"正在读取第{recordNo + 1}条记录，已完成 ");
+                        // The request goes out once the dialog exists, so the first reply's
+                        // progress finds it.
+                        mainViewModel.otherViewChangeSend(request, 600, 10);
                         // The dialog stays open across the whole chained export. If the user
                         // cancels, export mode is cleared and device polling is stopped.
                         isDataLoading = (bool)loadingDialog.ShowDialog();

@@ -116,6 +116,8 @@ namespace Power_Quality_Analyser.Views
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
             ViewModel?.Dispose();
+            this.t?.Dispose();
+            this.t = null;
             this.ViewModel = null;
             this.DataContext = null;
         }
@@ -150,7 +152,8 @@ namespace Power_Quality_Analyser.Views
             IsLeftDown = true;
             // The first step fires after 500 ms and then one every 1000 ms while the button is
             // held, each moving 10 steps. The callback runs on a thread-pool thread, not the UI
-            // thread.
+            // thread. A timer left by an earlier press is disposed first.
+            this.t?.Dispose();
             this.t = new Timer((s) =>
             {
 
@@ -159,7 +162,7 @@ namespace Power_Quality_Analyser.Views
                     // Stops itself if the release was seen between ticks.
                     if (this.IsLeftDown == false)
                     {
-                        this.t.Dispose();
+                        this.t?.Dispose();
 
                         this.t = null;
                         return;
@@ -167,7 +170,7 @@ namespace Power_Quality_Analyser.Views
 
                     if (ViewModel?.LeftMoveCommand?.CanExecute(null) ?? false)
                     {
-                        ViewModel.LeftBigMoveCommand.Execute(10);
+                        ViewModel?.LeftBigMoveCommand.Execute(10);
                     }
                 }
 
@@ -194,6 +197,7 @@ namespace Power_Quality_Analyser.Views
             IsRightDown = true;
             // Same timing as the left button: 500 ms before the first step, then 1000 ms apart, 10
             // steps each time.
+            this.t?.Dispose();
             this.t = new Timer((s) =>
             {
 
@@ -202,7 +206,7 @@ namespace Power_Quality_Analyser.Views
 
                     if (this.IsRightDown == false)
                     {
-                        this.t.Dispose();
+                        this.t?.Dispose();
 
                         this.t = null;
                         return;
@@ -210,7 +214,7 @@ namespace Power_Quality_Analyser.Views
 
                     if (ViewModel?.RightMoveCommand?.CanExecute(null) ?? false)
                     {
-                        ViewModel.RightBigMoveCommand.Execute(10);
+                        ViewModel?.RightBigMoveCommand.Execute(10);
                     }
                 }
 
