@@ -69,7 +69,7 @@ namespace Power_Quality_Analyser.ViewModels
             _serialPortService = serialPortService; 
             // This handler stays attached until Dispose, which must be called to detach it from
             // the shared port service.
-            _serialPortService.DataReceived += OnPhotoDataReceived;
+            _serialPortService.DataReceived += OnAlarmDataReceived;
 
             OptionType = new ObservableCollection<string>() { "All", "L1", "L2", "L3", "N", "∑", "AVG" };
             AlarmData = new ObservableCollection<ALarmItem>();
@@ -222,7 +222,7 @@ namespace Power_Quality_Analyser.ViewModels
         }
 
 
-        private void OnPhotoDataReceived(object sender, byte[] data)
+        private void OnAlarmDataReceived(object sender, byte[] data)
         {
             // Only alarm-log frames (0x23 0x04) are handled, and only while a transfer is running.
             // Other frames on the shared port are ignored here.
@@ -555,7 +555,7 @@ namespace Power_Quality_Analyser.ViewModels
 
         public void Dispose()
         {
-            _serialPortService.DataReceived -= OnPhotoDataReceived;
+            _serialPortService.DataReceived -= OnAlarmDataReceived;
         }
     }
 

@@ -27,7 +27,7 @@ namespace Power_Quality_Analyser.ViewModels
         public InrushViewModel(ISerialPortService serialPortService, MainViewModel mainVM)
         {
             _serialPortService = serialPortService;
-            _serialPortService.DataReceived += OnTranDataReceived;
+            _serialPortService.DataReceived += OnInrushDataReceived;
             mainViewModel = mainVM;
             if (mainViewModel.InrushObjects != null)
             {
@@ -66,7 +66,7 @@ namespace Power_Quality_Analyser.ViewModels
             getRecordCommand = new RelayCommand(getRecordData);
         }
 
-        private void OnTranDataReceived(object sender, byte[] data)
+        private void OnInrushDataReceived(object sender, byte[] data)
         {
             lock (_lockObject)
             {
@@ -252,7 +252,7 @@ namespace Power_Quality_Analyser.ViewModels
                 return;
             }
             // This requests package 0 of record 0. Each later package is requested from
-            // OnTranDataReceived.
+            // OnInrushDataReceived.
             byte[] bytesToSend = new byte[] { 0xA5, 0x07, 0x23, 0x06, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             // The buffers of an earlier, broken transfer are emptied before the request, so that
             // the first reply already lands in them.
@@ -308,7 +308,7 @@ namespace Power_Quality_Analyser.ViewModels
 
         public void Dispose()
         {
-            _serialPortService.DataReceived -= OnTranDataReceived;
+            _serialPortService.DataReceived -= OnInrushDataReceived;
         }
 
         /// <summary>

@@ -126,7 +126,7 @@ namespace Power_Quality_Analyser.ViewModels
             navigationViewModel = new NavigationViewModel(_serialPortService,this);
             TreeItems = navigationViewModel.NavigationItems;
             SelectedItem = navigationViewModel.SelectedItem;
-            navigationViewModel.PropertyChanged += FirstViewModel_PropertyChanged;
+            navigationViewModel.PropertyChanged += NavigationViewModel_PropertyChanged;
         }
 
         private void InitializeTimer()
@@ -139,9 +139,9 @@ namespace Power_Quality_Analyser.ViewModels
             _timer1.Tick += (s, e) => UpdateTime();
             _timer1.Start();
         }
-        private void FirstViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void NavigationViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            // 监听selectViewViewModel中的SelectedItem变化
+            // 监听navigationViewModel中的SelectedItem变化
             if (e.PropertyName == nameof(navigationViewModel.SelectedItem)
                 && navigationViewModel.SelectedItem != _selectedItem)
             {
