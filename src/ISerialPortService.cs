@@ -46,9 +46,9 @@ namespace Power_Quality_Analyser
         int GetPortRate();
 
         /// <summary>
-        /// Sets how many bytes the service buffers before handing them on.
+        /// Sets the length of the port's read buffer, in kilobytes.
         /// </summary>
-        void ResetBufferLength(int num);
+        void ResetBufferLength(int kilobytes);
         int GetBufferLength();
     }
 }

@@ -118,11 +118,11 @@ namespace Power_Quality_Analyser
         }
 
         /// <summary>
-        /// num is in kilobytes; the port's read buffer follows it from the next Connect.
+        /// The buffer length in kilobytes; the port's read buffer follows it from the next Connect.
         /// </summary>
-        public void ResetBufferLength(int num)
+        public void ResetBufferLength(int kilobytes)
         {
-            _bufferLength = num * 1024;
+            _bufferLength = kilobytes * 1024;
         }
 
         public int GetBufferLength()

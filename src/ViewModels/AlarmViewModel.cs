@@ -96,15 +96,15 @@ namespace Power_Quality_Analyser.ViewModels
                     // With a buffer larger than 8192 bytes, one packet holds buffer/32 records. A
                     // 49152-byte buffer is capped at 48000 bytes, which is 1500 records per
                     // packet.
-                    int num = maxPackageByte / 32;
+                    int recordsPerPackage = maxPackageByte / 32;
                     if(maxPackageByte == 49152)
                     {
                         maxPackageByte = 48000;
-                        num = 1500;
+                        recordsPerPackage = 1500;
                     }
                     // This overrides the 240-record count above, using the records-per-packet
                     // figure for the larger buffer.
-                    allPackage = (mainViewModel.AlarmCount % num == 0) ? mainViewModel.AlarmCount / num : mainViewModel.AlarmCount / num + 1;
+                    allPackage = (mainViewModel.AlarmCount % recordsPerPackage == 0) ? mainViewModel.AlarmCount / recordsPerPackage : mainViewModel.AlarmCount / recordsPerPackage + 1;
                 }
                 // The view shows 16 records per page, rounded up. For example, 500 alarms give 32
                 // pages.
@@ -241,7 +241,7 @@ namespace Power_Quality_Analyser.ViewModels
                 // Packet numbers on the wire start at 0, so nowPackage counts from 1 and equals
                 // allPackage on the last packet.
                 int nowPackage = ((data[4]<<8) | data[5]) + 1;
-                bool flag = nowPackage == allPackage;
+                bool isLastPackage = nowPackage == allPackage;
                 if (maxPackageByte == 8192)
                 {
                     
@@ -253,7 +253,7 @@ namespace Power_Quality_Analyser.ViewModels
                     Console.WriteLine("lastLen:" + lastLen.ToString());
                     if (data.Length != 7680 + 8)
                     {
-                        if(lastLen == 0 || !flag || (flag&& data.Length != lastLen + 8))
+                        if(lastLen == 0 || !isLastPackage || (isLastPackage&& data.Length != lastLen + 8))
                         {
                             StopAndShowError(data.Length - 8);
                             return;
@@ -269,7 +269,7 @@ namespace Power_Quality_Analyser.ViewModels
                     Console.WriteLine("lastLen:" + lastLen.ToString());
                     if (data.Length != maxPackageByte +8)
                     {
-                        if (lastLen == 0 || !flag || (flag && data.Length != lastLen + 8))
+                        if (lastLen == 0 || !isLastPackage || (isLastPackage && data.Length != lastLen + 8))
                         {
                             StopAndShowError(data.Length - 8);
                             return;
@@ -331,7 +331,7 @@ namespace Power_Quality_Analyser.ViewModels
                         threshold = PrecisionCalculator.TestDataToString(ParaType, fa[0]);
                     }
 
-                    byte[] b2 = PrecisionCalculator.CalRecPowerDisPrecision(recDeciP1, PrecisionCalculator.v_precision);
+                    byte[] powerPrecision = PrecisionCalculator.CalRecPowerDisPrecision(recDeciP1, PrecisionCalculator.v_precision);
                     string extremum = "";
                     if (ParaType == 1)
                     {
@@ -347,11 +347,11 @@ namespace Power_Quality_Analyser.ViewModels
                         // All other channels share entry 3.
                         if (data[i * 32 + 13] < 3)
                         {
-                            extremum = PrecisionCalculator.PowerDataToStr(ParaType, b2[data[i * 32 + 13]], fa[1], 1);
+                            extremum = PrecisionCalculator.PowerDataToStr(ParaType, powerPrecision[data[i * 32 + 13]], fa[1], 1);
                         }
                         else
                         {
-                            extremum = PrecisionCalculator.PowerDataToStr(ParaType, b2[3], fa[1], 1);
+                            extremum = PrecisionCalculator.PowerDataToStr(ParaType, powerPrecision[3], fa[1], 1);
                         }
                     }
                     else
@@ -402,14 +402,14 @@ namespace Power_Quality_Analyser.ViewModels
                     // The next request asks for zero-based packet nowPackage, which follows the
                     // one just received. It is sent big-endian at bytes 6-7, and bytes 4-5 echo
                     // the instrument number.
-                    byte d = (byte)(nowPackage & 0xFF);
-                    byte d2 = (byte)((nowPackage >> 8) & 0xFF);
+                    byte low = (byte)(nowPackage & 0xFF);
+                    byte high = (byte)((nowPackage >> 8) & 0xFF);
                     byte[] bytes = new byte[]
                             {
                                     0xA5,0x07,//包长
                                     0x23,0x04,//数据段头
                                     data[2],data[3],//仪器编号
-                                    d2,d,//SN
+                                    high,low,//SN
                                     0x00,0x00//校验码
                             };
                     mainViewModel.otherViewChangeSend(bytes, 1000, 10);

@@ -203,10 +203,10 @@ namespace Power_Quality_Analyser.ViewModels
                     //L1电压、L2电压、L3电压、L1电流、L2电流、L3电流、幅值趋势、峰值趋势、RMS周波数组、RMS帧数组、峰值帧数组、32、64、32
                     if (index < packageNum)
                     {
-                        byte b1 = (byte)(index & 0xFF);
-                        byte b2 = (byte)((index >> 8) & 0xFF);
-                        byte[] bBytes = new byte[] { 0xA5, 0x07, 0x23, 0x06, data[2], data[3], b2, b1, 0, 0 };
-                        mainViewModel.otherViewChangeSend(bBytes, 1000, 10);
+                        byte low = (byte)(index & 0xFF);
+                        byte high = (byte)((index >> 8) & 0xFF);
+                        byte[] requestNext = new byte[] { 0xA5, 0x07, 0x23, 0x06, data[2], data[3], high, low, 0, 0 };
+                        mainViewModel.otherViewChangeSend(requestNext, 1000, 10);
                         return;
                     }
                     // Everything has arrived, so the record is cached under its record number.

@@ -17,7 +17,7 @@ namespace Power_Quality_Analyser.ViewModels
 {
     public class MainViewModel : ViewModelBase
     {
-        private DispatcherTimer _timer1;
+        private DispatcherTimer _clockTimer;
         private string _windowTitle = "电能质量分析仪 V1.2";
         private string _currentTime = "";
         private string _statusMessage = "";
@@ -131,13 +131,13 @@ namespace Power_Quality_Analyser.ViewModels
 
         private void InitializeTimer()
         {
-            _timer1?.Stop();
-            _timer1 = new DispatcherTimer(DispatcherPriority.Render)
+            _clockTimer?.Stop();
+            _clockTimer = new DispatcherTimer(DispatcherPriority.Render)
             {
                 Interval = TimeSpan.FromSeconds(1)
             };
-            _timer1.Tick += (s, e) => UpdateTime();
-            _timer1.Start();
+            _clockTimer.Tick += (s, e) => UpdateTime();
+            _clockTimer.Start();
         }
         private void NavigationViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
@@ -186,25 +186,25 @@ namespace Power_Quality_Analyser.ViewModels
             }
         }
 
-        public void otherViewChangeSend(byte[] dataToSend,int proTime=0,int dutTime =10) 
+        public void otherViewChangeSend(byte[] dataToSend,int period=0,int dueTime =10) 
         {
             if(dataToSend != null)
             {
                 _dataToSend = dataToSend;
             }
-            if (proTime > 0)
+            if (period > 0)
             {
-                _timer.Change(dutTime, proTime);
-                t_interval = proTime;
+                _timer.Change(dueTime, period);
+                t_interval = period;
             }
-            else if(proTime<0)
+            else if(period<0)
             {
                 _timer.Change(-1,-1);
                 t_interval = -1;
             }
 
         }
-        private void UpdateTime(int t=4) 
+        private void UpdateTime(int waitSeconds=4) 
         {
             if (string.IsNullOrEmpty(CurrentTime))
             {
@@ -212,7 +212,7 @@ namespace Power_Quality_Analyser.ViewModels
                 
             }
             CurrentTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            if (Math.Floor((DateTime.Now-beginTime).TotalSeconds)>= t && beginTime != DateTime.MinValue && ShowSelect==true)
+            if (Math.Floor((DateTime.Now-beginTime).TotalSeconds)>= waitSeconds && beginTime != DateTime.MinValue && ShowSelect==true)
             {
                 beginTime = DateTime.MinValue;
                 ShowSelect = false;
@@ -417,10 +417,10 @@ namespace Power_Quality_Analyser.ViewModels
                         }
                     navigationViewModel.NavigateTo(TreeItems[0].Children[0]);
                 }
-                int maxBytes = int.Parse(result.MaxInput.ToString());
-                if (maxBytes != maxVal)
+                int maxKB = int.Parse(result.MaxInput.ToString());
+                if (maxKB != maxVal)
                 {
-                    _serialPortService.ResetBufferLength(maxBytes);
+                    _serialPortService.ResetBufferLength(maxKB);
                 }
                 InitializeTimer();
                 UpdateTime();

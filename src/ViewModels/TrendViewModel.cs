@@ -135,7 +135,7 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     return;
                 }
-                int num = Convert.ToInt32(data[2]);
+                int recordNo = Convert.ToInt32(data[2]);
                 // The device echoes the 24-bit packet index, zero based, in bytes 3–5. Adding one
                 // turns it into a count of packets received so far, which is compared with allNum.
                 // For example, bytes 00 00 04 give number 5.
@@ -178,10 +178,10 @@ namespace Power_Quality_Analyser.ViewModels
                 // 5–7, so the reply's index check matches it.
                 if (number < allNum)
                 {
-                    byte resoult1 = (byte)((number >> 0) & 0xFF);
-                    byte resoult2 = (byte)((number >> 8) & 0xFF);
-                    byte resoult3 = (byte)((number >> 16) & 0xFF);
-                    byte[] requestNext = new byte[] { 0xA5, 0x07, 0x23, 0x03, data[2], resoult3, resoult2, resoult1, 0x00, 0x00 };
+                    byte low = (byte)((number >> 0) & 0xFF);
+                    byte mid = (byte)((number >> 8) & 0xFF);
+                    byte high = (byte)((number >> 16) & 0xFF);
+                    byte[] requestNext = new byte[] { 0xA5, 0x07, 0x23, 0x03, data[2], high, mid, low, 0x00, 0x00 };
                     mainViewModel.otherViewChangeSend(requestNext, 1000, 10);
                     return;
                 }
@@ -265,7 +265,7 @@ namespace Power_Quality_Analyser.ViewModels
                 };
                 // The cache is keyed by the record row, so getRecordData and RecordIsLoaded find
                 // it under the same name.
-                DataService.SaveDataToPqaf(loadData, "trend", $"{num}.pqaf");
+                DataService.SaveDataToPqaf(loadData, "trend", $"{recordNo}.pqaf");
                 if (!this.isSaveAll)
                 {
                     Application.Current.Dispatcher.Invoke(() =>
@@ -285,20 +285,20 @@ namespace Power_Quality_Analyser.ViewModels
                 else
                 {
                     //保存数据
-                    string fileName = $"{num + 1}_" + (num + 1).ToString("00") + $"{currentRecord.FileName}_{Regex.Replace(currentRecord.StartTime, @"[/:\s]", "")}" + "00";
+                    string fileName = $"{recordNo + 1}_" + (recordNo + 1).ToString("00") + $"{currentRecord.FileName}_{Regex.Replace(currentRecord.StartTime, @"[/:\s]", "")}" + "00";
                     DataService.SaveDataToLocalPqaf(loadData, "trend", $"{fileName}.pqaf", false);
                     number = 0;
-                    num++;
+                    recordNo++;
                     //寻找下一条有效记录
-                    while (this.RecordIsLoaded(num))
+                    while (this.RecordIsLoaded(recordNo))
                     {
-                        num++;
+                        recordNo++;
                     }
-                    if (num < this.mainViewModel.TrendObjects.Count)
+                    if (recordNo < this.mainViewModel.TrendObjects.Count)
                     {
                         // The record number is sent as a single byte, so it only addresses rows
                         // 0–255.
-                        byte[] request = new byte[] { 0xA5, 0x07, 0x23, 0x03, (byte)num, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                        byte[] request = new byte[] { 0xA5, 0x07, 0x23, 0x03, (byte)recordNo, 0x00, 0x00, 0x00, 0x00, 0x00 };
                         mainViewModel.otherViewChangeSend(request, 600, 10);
                         // A new dictionary is needed because the previous one is now referenced by
                         // the saved LoadData.
@@ -306,7 +306,7 @@ namespace Power_Quality_Analyser.ViewModels
                         floatDatas.Clear();
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            this.loadingDialog.changeText($"正在读取第{num + 1}条记录，已完成 ", allNum);
+                            this.loadingDialog.changeText($"正在读取第{recordNo + 1}条记录，已完成 ", allNum);
                         });
                     }
                     else
@@ -380,16 +380,16 @@ namespace Power_Quality_Analyser.ViewModels
         /// <summary>
         /// 判断趋势记录是否已加载，加载返回真
         /// </summary>
-        /// <param name="num"></param>
+        /// <param name="recordNo"></param>
         /// <returns></returns>
-        private bool RecordIsLoaded(int num)
+        private bool RecordIsLoaded(int recordNo)
         {
             // Past the last record it returns false, which ends the caller's skip loop.
-            if (num >= this.mainViewModel.TrendObjects.Count)
+            if (recordNo >= this.mainViewModel.TrendObjects.Count)
             {
                 return false;
             }
-            currentRecord = mainViewModel.TrendObjects[num];
+            currentRecord = mainViewModel.TrendObjects[recordNo];
             if (currentRecord.AllDots == 0)
             {
                 return true;
@@ -397,7 +397,7 @@ namespace Power_Quality_Analyser.ViewModels
             allNum = ((currentRecord.AllGroup * currentRecord.AllDots) % (maxPackageByte / 4)) == 0 ?
                 (currentRecord.AllGroup * currentRecord.AllDots) / (maxPackageByte / 4) :
             (currentRecord.AllGroup * currentRecord.AllDots) / (maxPackageByte / 4) + 1;
-            LoadData loadData = DataService.LoadDataFromPqaf<LoadData>("trend", $"{num}.pqaf");
+            LoadData loadData = DataService.LoadDataFromPqaf<LoadData>("trend", $"{recordNo}.pqaf");
             if (loadData != null && loadData.recodeData.Count > 0 && loadData.type == "trend")
             {
                 this.recodeData = loadData.recodeData;

@@ -21,7 +21,7 @@ namespace Power_Quality_Analyser.Views
         /// <summary>
         /// Repeat timer for hold-to-scroll. The left and right buttons share this one field.
         /// </summary>
-        private System.Threading.Timer t;
+        private System.Threading.Timer repeatTimer;
 
 
         private bool IsLeftDown = false;
@@ -116,8 +116,8 @@ namespace Power_Quality_Analyser.Views
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
             ViewModel?.Dispose();
-            this.t?.Dispose();
-            this.t = null;
+            this.repeatTimer?.Dispose();
+            this.repeatTimer = null;
             this.ViewModel = null;
             this.DataContext = null;
         }
@@ -153,18 +153,18 @@ namespace Power_Quality_Analyser.Views
             // The first step fires after 500 ms and then one every 1000 ms while the button is
             // held, each moving 10 steps. The callback runs on a thread-pool thread, not the UI
             // thread. A timer left by an earlier press is disposed first.
-            this.t?.Dispose();
-            this.t = new Timer((s) =>
+            this.repeatTimer?.Dispose();
+            this.repeatTimer = new Timer((s) =>
             {
 
-                if (this.t != null)
+                if (this.repeatTimer != null)
                 {
                     // Stops itself if the release was seen between ticks.
                     if (this.IsLeftDown == false)
                     {
-                        this.t?.Dispose();
+                        this.repeatTimer?.Dispose();
 
-                        this.t = null;
+                        this.repeatTimer = null;
                         return;
                     }
 
@@ -187,9 +187,9 @@ namespace Power_Quality_Analyser.Views
         private void LeftMoveButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             IsLeftDown = false;
-            this.t?.Dispose();
+            this.repeatTimer?.Dispose();
 
-            this.t = null;
+            this.repeatTimer = null;
         }
 
         private void RightMoveButton_PreviewMouseDown(object sender, MouseButtonEventArgs e)
@@ -197,18 +197,18 @@ namespace Power_Quality_Analyser.Views
             IsRightDown = true;
             // Same timing as the left button: 500 ms before the first step, then 1000 ms apart, 10
             // steps each time.
-            this.t?.Dispose();
-            this.t = new Timer((s) =>
+            this.repeatTimer?.Dispose();
+            this.repeatTimer = new Timer((s) =>
             {
 
-                if (this.t != null)
+                if (this.repeatTimer != null)
                 {
 
                     if (this.IsRightDown == false)
                     {
-                        this.t?.Dispose();
+                        this.repeatTimer?.Dispose();
 
-                        this.t = null;
+                        this.repeatTimer = null;
                         return;
                     }
 
@@ -227,9 +227,9 @@ namespace Power_Quality_Analyser.Views
         private void RightMoveButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             IsRightDown = false;
-            this.t?.Dispose();
+            this.repeatTimer?.Dispose();
 
-            this.t = null;
+            this.repeatTimer = null;
         }
 
 

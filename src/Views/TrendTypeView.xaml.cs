@@ -57,10 +57,10 @@ namespace Power_Quality_Analyser.Views
                 // 获取按钮的内容作为参数 
                 string parameter = button.Content.ToString();
                 //看ComboBox当前显示的内容是不是一个能解析成整数的字符串
-                if (int.TryParse(Xiebo0Num.Text, out int nn))
+                if (int.TryParse(Xiebo0Num.Text, out int order))
                 {
                     // Text that does not parse as an integer sends nothing.
-                    ViewModel.ButtonClickCommand.Execute(parameter + nn.ToString("00"));
+                    ViewModel.ButtonClickCommand.Execute(parameter + order.ToString("00"));
                 }
             }
         }
@@ -73,9 +73,9 @@ namespace Power_Quality_Analyser.Views
                 // 获取按钮的内容作为参数 
                 string parameter = button.Content.ToString();
                 // Same scheme as Button0_Click, but the number comes from Xiebo1Num.
-                if (int.TryParse(Xiebo1Num.Text, out int nn))
+                if (int.TryParse(Xiebo1Num.Text, out int order))
                 {
-                    ViewModel.ButtonClickCommand.Execute(parameter + nn.ToString("00"));
+                    ViewModel.ButtonClickCommand.Execute(parameter + order.ToString("00"));
                 }
             }
         }
