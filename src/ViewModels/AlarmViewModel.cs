@@ -360,7 +360,7 @@ namespace Power_Quality_Analyser.ViewModels
                     }
                     // The duration is a little-endian count of hundredths of a second. For
                     // example, 12345 gives 123.45 s, shown as "2min3.45s".
-                    double sec = Convert.ToInt64(data[i * 32 + 25] | data[i * 32 + 26] << 8 | data[i * 32 + 27] << 16 | data[i * 32 + 28] << 24) * 0.01;
+                    double sec = (data[i * 32 + 25] | data[i * 32 + 26] << 8 | data[i * 32 + 27] << 16 | data[i * 32 + 28] << 24) * 0.01;
                     string duration = "";
                     if (sec < 60) // 小于1分钟
                     {

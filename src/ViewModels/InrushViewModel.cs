@@ -92,7 +92,7 @@ namespace Power_Quality_Analyser.ViewModels
                     {
                         // This is the number of floats in the first stream, AllT/10 rounded up.
                         // Example: AllT=1005 gives 101 floats, or 404 bytes.
-                        int len = (int)(all_t % 10 == 0 ? all_t / 10 : all_t / 10 + 1);
+                        int len = all_t % 10 == 0 ? all_t / 10 : all_t / 10 + 1;
                         // The 6-byte header and the 2 trailing bytes are removed; only the payload
                         // is collected.
                         byte[] bytes2 = new byte[data.Length - 8];
@@ -122,7 +122,7 @@ namespace Power_Quality_Analyser.ViewModels
                     {
                         // Each of the twelve middle streams holds AllT*2 floats. They are finished
                         // one at a time, in order.
-                        int len = (int)(all_t * 2);
+                        int len = all_t * 2;
                         byte[] bytes2 = new byte[data.Length - 8];
                         Array.Copy(data, 6, bytes2, 0, data.Length - 8);
                         receivebytes.AddRange(bytes2);
@@ -212,7 +212,7 @@ namespace Power_Quality_Analyser.ViewModels
                     // Everything has arrived, so the record is cached under its record number.
                     // getRecordData reads back only "0.pqaf", so only record 0 is served from the
                     // cache.
-                    DataService.SaveDataToPqaf(GetLoadData(), "inrush", $"{Convert.ToInt32(data[2] << 8 | data[3])}.pqaf");
+                    DataService.SaveDataToPqaf(GetLoadData(), "inrush", $"{data[2] << 8 | data[3]}.pqaf");
 
                     // 使用UI线程调度来更新UI
                     Application.Current.Dispatcher.Invoke(() =>

@@ -237,7 +237,7 @@ namespace Power_Quality_Analyser.ViewModels
 
                     if (dialog.ShowDialog() == true)
                     {
-                        if (dialog.SelectedItem == (object)items[0])
+                        if (dialog.SelectedItem == items[0])
                         {
                             foreach (var item in TreeItems[2].Children)
                             {
@@ -714,7 +714,7 @@ namespace Power_Quality_Analyser.ViewModels
                             int photo_id = Convert.ToInt32(data[i * 7 + 2]);
                             string photo_type =  Convert.ToInt32(data[i * 7 + 3])<=10 ?Utils.photoTypes[Convert.ToInt32(data[i * 7 + 3])] : "未知类型";
                             string photo_start = $"{Convert.ToInt32(data[i * 7 + 4])}/{Convert.ToInt32(data[i * 7 + 5]):00}/{Convert.ToInt32(data[i * 7 + 6]):00} {Convert.ToInt32(data[i * 7 + 7]):00}:{Convert.ToInt32(data[i * 7 + 8]):00}";
-                            PhotoObjects.Add((new {No=photo_id,PhotoType=photo_type,TimeStamp=photo_start}));
+                            PhotoObjects.Add(new {No=photo_id,PhotoType=photo_type,TimeStamp=photo_start});
                         }
                         LoadingOver = true;
                     }
