@@ -177,13 +177,13 @@ namespace Power_Quality_Analyser.ViewModels
                     // 数据内容 (逐行写入)
                     token.ThrowIfCancellationRequested();
                     
-                    var _lastReportTime = DateTime.Now;
+                    var lastReportTime = DateTime.Now;
                     for (int i = 0; i < recodeData.Count; i++)
                     {
                         token.ThrowIfCancellationRequested();
                         // 进度汇报
                        
-                        if ((DateTime.Now - _lastReportTime).TotalMilliseconds >= 100)
+                        if ((DateTime.Now - lastReportTime).TotalMilliseconds >= 100)
                         {
                             if (progressEx != null)
                             {
@@ -191,7 +191,7 @@ namespace Power_Quality_Analyser.ViewModels
                                 // Progress is reported at most every 100 ms.
                                 progressEx.Report(($"正在处理第{8 + i}行",true));
                             }
-                            _lastReportTime = DateTime.Now;
+                            lastReportTime = DateTime.Now;
                         }
 
                         // 写入行数据

@@ -82,7 +82,7 @@ namespace Power_Quality_Analyser.ViewModels
                     // (request bytes 6..7). A late or repeated reply is dropped, so it is neither
                     // appended twice nor counted in the progress.
                     if (bytes[6] != data[4] || bytes[7] != data[5]) return;
-                    float[] floats = new float[] { };
+                    float[] floats;
                     var all_t = mainViewModel.InrushObjects.AllT;
                     // The index is 1-based: it is the number of the next package to request. Once
                     // it equals packageNum, this frame was the last one.
@@ -421,8 +421,7 @@ namespace Power_Quality_Analyser.ViewModels
 
         private void ButtonClick(object parameter)
         {
-            string parameterString = parameter as string;
-            currentParam = parameterString;
+            currentParam = parameter as string;
             var treeItem = new TreeItem
             {
                 Name = "",

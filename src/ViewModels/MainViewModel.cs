@@ -828,7 +828,7 @@ namespace Power_Quality_Analyser.ViewModels
                 setByte = data.byteData;
                 UpdateDeviceInfo(setByte);
                 PrecisionCalculator.UpdataPrecision(setByte);
-                TreeItem tree = new TreeItem();
+                TreeItem tree;
                 switch (data.type) 
                 {
                     case "trend":
