@@ -582,7 +582,7 @@ namespace Power_Quality_Analyser.ViewModels
                             BitArray bitArray = Utils.CreateBigEndianBitArrayDirect(new byte[] { data[i * 44 + 26], data[i * 44 + 27], data[i * 44 + 28] });
                             Console.WriteLine("参数个数："+GroupNum);
                             List<string> ParamList = new List<string>();
-                            for (int j = 0; j < 21; j++)
+                            for (int j = 0; j < Utils.paramsName.Count; j++)
                             {
                                 if (bitArray[j])
                                 {
