@@ -832,21 +832,21 @@ namespace Power_Quality_Analyser.ViewModels
                 switch (data.type) 
                 {
                     case "trend":
-                        TrendViewModel vm = new TrendViewModel(_serialPortService, this);
-                        vm.recodeData = data.recodeData;
-                        vm.Xiebo0Num = data.param0;
-                        vm.Xiebo1Num = data.param1;
-                        vm.currentRecord = data.GetCurrentRecord<TrendRecord>();
-                        vm.Dispose();
-                        tree = new TreeItem { Name = "", Visible = Visibility.Collapsed, Content = new TrendTypeView(vm) };
+                        TrendViewModel trendVM = new TrendViewModel(_serialPortService, this);
+                        trendVM.recodeData = data.recodeData;
+                        trendVM.Xiebo0Num = data.param0;
+                        trendVM.Xiebo1Num = data.param1;
+                        trendVM.currentRecord = data.GetCurrentRecord<TrendRecord>();
+                        trendVM.Dispose();
+                        tree = new TreeItem { Name = "", Visible = Visibility.Collapsed, Content = new TrendTypeView(trendVM) };
                         navigationViewModel.NavigateTo(tree);
                         break;
                     case "tran":
-                        TransientViewModel vm2 =new TransientViewModel(_serialPortService, this);
-                        vm2.recodeData = data.recodeData;
-                        vm2.currentRecord = data.GetCurrentRecord<TranRecord>();
-                        vm2.Dispose();
-                        tree = new TreeItem { Name = "", Visible = Visibility.Collapsed, Content = new TranRecordView(vm2) };
+                        TransientViewModel tranVM =new TransientViewModel(_serialPortService, this);
+                        tranVM.recodeData = data.recodeData;
+                        tranVM.currentRecord = data.GetCurrentRecord<TranRecord>();
+                        tranVM.Dispose();
+                        tree = new TreeItem { Name = "", Visible = Visibility.Collapsed, Content = new TranRecordView(tranVM) };
                         navigationViewModel.NavigateTo(tree);
                         break;
                     case "alarm":

@@ -271,14 +271,14 @@ namespace Power_Quality_Analyser.ViewModels
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         this.loadingDialog.Close();
-                        TreeItem treeItem1 = new TreeItem()
+                        TreeItem treeItem = new TreeItem()
                         {
                             Name = "",
                             Visible = Visibility.Collapsed,
                             Content = new TrendTypeView(this)
                         };
-                        mainViewModel.navigationViewModel.NavigateTo(treeItem1);
-                        mainViewModel.SelectedItem = treeItem1;
+                        mainViewModel.navigationViewModel.NavigateTo(treeItem);
+                        mainViewModel.SelectedItem = treeItem;
                     });
 
                 }
@@ -346,14 +346,14 @@ namespace Power_Quality_Analyser.ViewModels
                 this.Xiebo0Num = loadData.param0;
                 this.Xiebo1Num = loadData.param1;
                 //页面跳转
-                TreeItem treeItem1 = new TreeItem()
+                TreeItem treeItem = new TreeItem()
                 {
                     Name = "",
                     Visible = Visibility.Collapsed,
                     Content = new TrendTypeView(this)
                 };
-                mainViewModel.navigationViewModel.NavigateTo(treeItem1);
-                mainViewModel.SelectedItem = treeItem1;
+                mainViewModel.navigationViewModel.NavigateTo(treeItem);
+                mainViewModel.SelectedItem = treeItem;
                 return;
             }
 
